@@ -6,7 +6,7 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications.Models
     /// <summary>
     /// Represents plugin configuration model
     /// </summary>
-    public partial class BackOrderNotificationsSettingsModel : BaseNopModel
+    public partial record BackOrderNotificationsSettingsModel : BaseNopModel
     {
         #region Ctor
 

@@ -54,7 +54,7 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications.Services
             }
             if (orderItemBackLogList.Count == 0)
             {
-                tokens.Add(new Token("BackOrder.Product", "", true));
+                tokens.Add(new Token("Backorderedproduct.Product", "", true));
             }
             else
             {
@@ -108,7 +108,7 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications.Services
                                     sb.AppendLine(string.Format(skuFormat, WebUtility.HtmlEncode(text2)));
                                 }
                             }
-                            sb.AppendLine("</tr>");
+                            sb.AppendLine("</td>");
 
                             sb.AppendLine(string.Format("<td width=\"20%\" align=\"center\">{0}</td>", item.Value));
                             sb.AppendLine("</tr>");
@@ -119,7 +119,7 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications.Services
                 sb.AppendLine("</table>");
 
                 withBackOrder = sb.ToString();
-                tokens.Add(new Token("BackOrder.Product", withBackOrder, true));
+                tokens.Add(new Token("Backorderedproduct.Product", withBackOrder, true));
             }
         }
     }

@@ -118,7 +118,7 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications
 
         public async Task HandleEventAsync(AdditionalTokensAddedEvent eventMessage)
         {
-            eventMessage.AddTokens(new[] { "%backorder.has_backordereditems%" });
+            eventMessage.AddTokens(new[] { "%Backorderedproduct.Product%" });
         }
     }
 

@@ -20,8 +20,8 @@ using Nop.Core.Domain.Orders;
 namespace MelveVo.Plugin.Misc.BackOrderNotifications.Controllers
 {
     [AuthorizeAdmin]
-    [Microsoft.AspNetCore.Mvc.Area(AdminAreaNames.Admin)]
-    [Microsoft.AspNetCore.Mvc.AutoValidateAntiforgeryToken]
+    [Area(AdminAreaNames.Admin)]
+    [AutoValidateAntiforgeryToken]
     public class BackOrderNotificationsController : BasePluginController
     {
 
@@ -31,8 +31,8 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications.Controllers
         private readonly IPermissionService _permissionService; 												//Handles checkking permission based on role can access, view etc the plugin from admin panel
         private readonly IStoreService _storeService;
         private readonly IOrderService _orderService;																				//Used to handle our orders processing, updating etc
-        private readonly ILocalizationService _localizationPlugin;
-        private readonly INotificationService _notificationPluginService;							        //Shows messegaes on the screen upon doing an action i.e a message with successful config upload
+        private readonly ILocalizationService _localizationService;
+        private readonly INotificationService _notificationService;							        //Shows messegaes on the screen upon doing an action i.e a message with successful config upload
         private readonly IMessageTemplateService _messageTemplateService;
         private readonly IWorkflowMessageService _workflowMessageService;
         private readonly IWorkContext _workContext;
@@ -65,8 +65,8 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications.Controllers
             this._permissionService = permissionService;
             this._storeService = storeService;
             this._orderService = orderService;
-            this._localizationPlugin = localizationService;
-            this._notificationPluginService = notificationService;
+            this._localizationService = localizationService;
+            this._notificationService = notificationService;
             this._messageTemplateService = messageTemplateService;
             this._workflowMessageService = workflowMessageService;
             this._workContext = workContext;
@@ -96,19 +96,18 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications.Controllers
         private void ErrorNotification(string message, bool encode = true)
         {
 
-            this._notificationPluginService.ErrorNotification(message, encode);
+            this._notificationService.ErrorNotification(message, encode);
 
         }
 
         private void SuccessNotification(string message, bool encode = true)
         {
-            this._notificationPluginService.SuccessNotification(message, encode);
+            this._notificationService.SuccessNotification(message, encode);
         }
 
         private string GetViewPath(string viewname)
         {
-            string viewpath = "~/Plugins/" + MelveVo.Plugin.Misc.BackOrderNotifications.BackOrderNotificationsDefaults.SystemNamePluginView + "/Views/" + viewname + ".cshtml";
-            return viewpath;
+            return "~/Plugins/" + BackOrderNotificationsDefaults.SystemNamePluginView + "/Views/" + viewname + ".cshtml";
         }
 
         private async Task AddLocale()
@@ -117,12 +116,12 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications.Controllers
             // Locales
             if (this._verify.IsExpired)
             {
-                var strExpiredPlugin = await this._localizationPlugin.GetResourceAsync("Plugins.MelveVo.BackOrderNotifications.Config.Error.Expired");
+                var strExpiredPlugin = await this._localizationService.GetResourceAsync("Plugins.MelveVo.BackOrderNotifications.Config.Error.Expired");
                 this.ErrorNotification(strExpiredPlugin);
             }
             else if (!this._verify.IsRegisted)
             {
-                var strRegisterPlugin = await this._localizationPlugin.GetResourceAsync("Plugins.MelveVo.BackOrderNotifications.Config.Info.Register");
+                var strRegisterPlugin = await this._localizationService.GetResourceAsync("Plugins.MelveVo.BackOrderNotifications.Config.Info.Register");
                 this.ErrorNotification(strRegisterPlugin);
 
             }
@@ -142,36 +141,36 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications.Controllers
             await InstallLocaleResources.UpdateAsync();
 
             var storeScope = await this._storeContext.GetActiveStoreScopeConfigurationAsync();
-            var builderPluginSettings = await this._settingService.LoadSettingAsync<BackOrderNotificationsSettings>(storeScope);
+            var settings = await this._settingService.LoadSettingAsync<BackOrderNotificationsSettings>(storeScope);
 
-            var builderReponseModel = new ConfigureModel
+            var model = new ConfigureModel
             {
                 ActiveStoreScopeConfiguration = storeScope,
-                Enabled = builderPluginSettings.Enabled,
-                showDebugInfo = builderPluginSettings.showDebugInfo,
-                SerialNumber = builderPluginSettings.SerialNumber,
+                Enabled = settings.Enabled,
+                showDebugInfo = settings.showDebugInfo,
+                SerialNumber = settings.SerialNumber,
 
             };
 
             if (storeScope > 0)
             {
 
-                builderReponseModel.Enabled_OverrideForStore = await this._settingService.SettingExistsAsync(builderPluginSettings, x => x.Enabled, storeScope);
+                model.Enabled_OverrideForStore = await this._settingService.SettingExistsAsync(settings, x => x.Enabled, storeScope);
 
             }
 
-            builderReponseModel.IsRegisted = this._verify.IsRegisted;
-            builderReponseModel.StoreUrl = this._verify.StoreUrl;
+            model.IsRegisted = this._verify.IsRegisted;
+            model.StoreUrl = this._verify.StoreUrl;
 
-            var MessageTemplate1 = (await this._messageTemplateService.GetMessageTemplatesByNameAsync(MelveVo.Plugin.Misc.BackOrderNotifications.BackOrderNotificationsDefaults.PluginInStockMessageTemplateSystemName, 0)).FirstOrDefault();
-            if (MessageTemplate1 != null) { builderReponseModel.MessageTemplateId1 = MessageTemplate1.Id; }
+            var inStockMessageTemplate = (await this._messageTemplateService.GetMessageTemplatesByNameAsync(BackOrderNotificationsDefaults.PluginInStockMessageTemplateSystemName, 0)).FirstOrDefault();
+            if (inStockMessageTemplate != null) { model.MessageTemplateId1 = inStockMessageTemplate.Id; }
 
-            var MessageTemplate2 = (await this._messageTemplateService.GetMessageTemplatesByNameAsync(MelveVo.Plugin.Misc.BackOrderNotifications.BackOrderNotificationsDefaults.PluginSendBackOrderNotificationMessageTemplateSystemName, 0)).FirstOrDefault();
-            if (MessageTemplate2 != null) { builderReponseModel.MessageTemplateId2 = MessageTemplate2.Id; }
+            var backOrderMessageTemplate = (await this._messageTemplateService.GetMessageTemplatesByNameAsync(BackOrderNotificationsDefaults.PluginSendBackOrderNotificationMessageTemplateSystemName, 0)).FirstOrDefault();
+            if (backOrderMessageTemplate != null) { model.MessageTemplateId2 = backOrderMessageTemplate.Id; }
 
             await this.AddLocale();
 
-            return View(GetViewPath(MelveVo.Plugin.Misc.BackOrderNotifications.BackOrderNotificationsDefaults.ViewRefNameConfigure), builderReponseModel);
+            return View(GetViewPath(BackOrderNotificationsDefaults.ViewRefNameConfigure), model);
         }
 
         [HttpPost]
@@ -187,16 +186,16 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications.Controllers
             }
 
             var storeScope = await this._storeContext.GetActiveStoreScopeConfigurationAsync();
-            var builderPluginSettings = await this._settingService.LoadSettingAsync<BackOrderNotificationsSettings>(storeScope);
+            var settings = await this._settingService.LoadSettingAsync<BackOrderNotificationsSettings>(storeScope);
 
-            builderPluginSettings.Enabled = model.Enabled;
-            builderPluginSettings.showDebugInfo = model.showDebugInfo;
-            builderPluginSettings.SerialNumber = string.IsNullOrEmpty(model.SerialNumber) ? "" : model.SerialNumber.Trim();
+            settings.Enabled = model.Enabled;
+            settings.showDebugInfo = model.showDebugInfo;
+            settings.SerialNumber = string.IsNullOrEmpty(model.SerialNumber) ? "" : model.SerialNumber.Trim();
 
-            await this._settingService.SaveSettingAsync(builderPluginSettings, x => x.showDebugInfo, clearCache: false);
-            await this._settingService.SaveSettingAsync(builderPluginSettings, x => x.SerialNumber, clearCache: false);
+            await this._settingService.SaveSettingAsync(settings, x => x.showDebugInfo, clearCache: false);
+            await this._settingService.SaveSettingAsync(settings, x => x.SerialNumber, clearCache: false);
 
-            await this._settingService.SaveSettingOverridablePerStoreAsync(builderPluginSettings,
+            await this._settingService.SaveSettingOverridablePerStoreAsync(settings,
                                                                             x => x.Enabled,
                                                                             model.Enabled_OverrideForStore,
                                                                             storeScope,
@@ -207,7 +206,7 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications.Controllers
             //now clear settings cache
             await this._settingService.ClearCacheAsync();
 
-            this.SuccessNotification(await this._localizationPlugin.GetResourceAsync("Plugins.MelveVo.BackOrderNotifications.Config.Success"));
+            this.SuccessNotification(await this._localizationService.GetResourceAsync("Plugins.MelveVo.BackOrderNotifications.Config.Success"));
 
             return await Configure();
 
@@ -221,7 +220,7 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications.Controllers
 
             this._logger.ClearLogFile();
 
-            return RedirectToAction(BackOrderNotificationsDefaults.ActionNameConfigure, BackOrderNotificationsDefaults.ControllerNameConfigure, new { systemName = MelveVo.Plugin.Misc.BackOrderNotifications.BackOrderNotificationsDefaults.SystemName });
+            return RedirectToAction(BackOrderNotificationsDefaults.ActionNameConfigure, BackOrderNotificationsDefaults.ControllerNameConfigure, new { systemName = BackOrderNotificationsDefaults.SystemName });
 
         }
 
@@ -236,14 +235,12 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications.Controllers
             if (fileData != null)
             {
 
-                var fileOutput = new FileContentResult(fileData, BackOrderNotificationsDefaults.MimeTypeGetLogFile) { FileDownloadName = Path.GetFileName(this._logger.GetLogFilePath()) };
-
-                return this.File(fileOutput.FileContents, fileOutput.ContentType, fileOutput.FileDownloadName);
+                return this.File(fileData, BackOrderNotificationsDefaults.MimeTypeGetLogFile, Path.GetFileName(this._logger.GetLogFilePath()));
 
             }
 
             //Defults back to configure view
-            return RedirectToAction(BackOrderNotificationsDefaults.ActionNameConfigure, BackOrderNotificationsDefaults.ControllerNameConfigure, new { systemName = MelveVo.Plugin.Misc.BackOrderNotifications.BackOrderNotificationsDefaults.SystemName });
+            return RedirectToAction(BackOrderNotificationsDefaults.ActionNameConfigure, BackOrderNotificationsDefaults.ControllerNameConfigure, new { systemName = BackOrderNotificationsDefaults.SystemName });
 
         }
 
@@ -265,8 +262,8 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications.Controllers
             if (order == null)
             {
 
-                this.ErrorNotification(string.Format($"No Back Order found with orderId - {orderId}"));
-                return Json(new { success = false, errorText = string.Format($"No Back Order found with orderId - {orderId}") });
+                this.ErrorNotification($"No Back Order found with orderId - {orderId}");
+                return Json(new { success = false, errorText = $"No Back Order found with orderId - {orderId}" });
 
             }
 
@@ -274,10 +271,10 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications.Controllers
             if (notificationCount > 0)
             {
 
-                await this._orderService.InsertOrderNoteAsync(new Nop.Core.Domain.Orders.OrderNote
+                await this._orderService.InsertOrderNoteAsync(new OrderNote
                 {
                     OrderId = order.Id,
-                    Note = string.Format($"Back Order Processed For Available Shipping Notification - sent to {notificationCount} Customers"),
+                    Note = $"Back Order Processed For Available Shipping Notification - sent to {notificationCount} Customers",
                     DisplayToCustomer = false,
                     CreatedOnUtc = DateTime.UtcNow
                 });

@@ -76,36 +76,36 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications.Services
                     OrderItem orderItem = item.Key;
                     if (orderItem != null)
                     {
-                        Product product2 = await productService.GetProductByIdAsync(orderItem.ProductId);
+                        Product product = await productService.GetProductByIdAsync(orderItem.ProductId);
 
-                        if (product2 != null)
+                        if (product != null)
                         {
                             sb.AppendLine(string.Format("<tr style=\"background-color: {0}; text-align: left;\">", messageTemplatesSettings.Color2));
-                            string text = await localizationService.GetLocalizedAsync(product2, (Product x) => x.Name, new int?(languageId), true, true);
+                            string productName = await localizationService.GetLocalizedAsync(product, x => x.Name, languageId, true, true);
 
-                            sb.AppendLine("<td width=\"20%\" align=\"center\">" + WebUtility.HtmlEncode(text));
+                            sb.AppendLine("<td width=\"20%\" align=\"center\">" + WebUtility.HtmlEncode(productName));
                             if (!string.IsNullOrEmpty(orderItem.AttributeDescription))
                             {
                                 sb.AppendLine("<br />");
                                 sb.AppendLine(orderItem.AttributeDescription);
                             }
-                            if (product2.IsRental)
+                            if (product.IsRental)
                             {
-                                string start = (!orderItem.RentalStartDateUtc.HasValue) ? "" : productService.FormatRentalDate(product2, orderItem.RentalStartDateUtc.Value);
-                                string end = (!orderItem.RentalEndDateUtc.HasValue) ? "" : productService.FormatRentalDate(product2, orderItem.RentalEndDateUtc.Value);
+                                string start = (!orderItem.RentalStartDateUtc.HasValue) ? "" : productService.FormatRentalDate(product, orderItem.RentalStartDateUtc.Value);
+                                string end = (!orderItem.RentalEndDateUtc.HasValue) ? "" : productService.FormatRentalDate(product, orderItem.RentalEndDateUtc.Value);
                                 string rentalString = string.Format(await localizationService.GetResourceAsync("Order.Rental.FormattedDate"), start, end);
                                 sb.AppendLine("<br />");
                                 sb.AppendLine(rentalString);
                             }
                             if (catalogSettings.ShowSkuOnProductDetailsPage || catalogSettings.ShowSkuOnCatalogPages)
                             {
-                                string text2 = await productService.FormatSkuAsync(product2, orderItem.AttributesXml);
-                                if (!string.IsNullOrEmpty(text2))
+                                string sku = await productService.FormatSkuAsync(product, orderItem.AttributesXml);
+                                if (!string.IsNullOrEmpty(sku))
                                 {
                                     sb.AppendLine("<br />");
                                     string skuFormat = await localizationService.GetResourceAsync("Products.SKU", languageId, true, "", false);
 
-                                    sb.AppendLine(string.Format(skuFormat, WebUtility.HtmlEncode(text2)));
+                                    sb.AppendLine(string.Format(skuFormat, WebUtility.HtmlEncode(sku)));
                                 }
                             }
                             sb.AppendLine("</td>");

@@ -149,17 +149,17 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications
             var _messageTemplateService = EngineContext.Current.Resolve<IMessageTemplateService>();
 
             //Remove message template
-            var messageTemplateTotal = (await _messageTemplateService.GetMessageTemplatesByNameAsync("BackOrderNotifications.BackorderQuantityAboveZero", 0)).FirstOrDefault();
-            if (messageTemplateTotal != null)
+            var messageTemplate = (await _messageTemplateService.GetMessageTemplatesByNameAsync("BackOrderNotifications.BackorderQuantityAboveZero", 0)).FirstOrDefault();
+            if (messageTemplate != null)
             {
-                await _messageTemplateService.DeleteMessageTemplateAsync(messageTemplateTotal);
+                await _messageTemplateService.DeleteMessageTemplateAsync(messageTemplate);
             }
 
             //Remove message template
-            messageTemplateTotal = (await _messageTemplateService.GetMessageTemplatesByNameAsync("BackOrderNotifications.BackorderQuantityIsZero", 0)).FirstOrDefault();
-            if (messageTemplateTotal != null)
+            messageTemplate = (await _messageTemplateService.GetMessageTemplatesByNameAsync("BackOrderNotifications.BackorderQuantityIsZero", 0)).FirstOrDefault();
+            if (messageTemplate != null)
             {
-                await _messageTemplateService.DeleteMessageTemplateAsync(messageTemplateTotal);
+                await _messageTemplateService.DeleteMessageTemplateAsync(messageTemplate);
             }
 
             await base.UninstallAsync();

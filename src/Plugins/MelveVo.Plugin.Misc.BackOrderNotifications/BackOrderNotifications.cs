@@ -40,7 +40,7 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications
     /// Represents an order token added event consumer
     /// </summary>
     public class EntityTokensAddedEventConsumer
-        : IConsumer<EntityTokensAddedEvent<Nop.Core.Domain.Orders.Order, Token>>
+        : IConsumer<EntityTokensAddedEvent<Order, Token>>
         , IConsumer<AdditionalTokensAddedEvent>
     {
         #region Fields
@@ -92,7 +92,7 @@ namespace MelveVo.Plugin.Misc.BackOrderNotifications
         /// Handle EntityTokensAddedEvent event
         /// </summary>
         /// <param name="eventMessage">Event</param>
-        public async Task HandleEventAsync(EntityTokensAddedEvent<Nop.Core.Domain.Orders.Order, Token> eventMessage)
+        public async Task HandleEventAsync(EntityTokensAddedEvent<Order, Token> eventMessage)
         {
 
             if (eventMessage?.Entity == null || eventMessage.Tokens == null)
